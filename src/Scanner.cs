@@ -31,7 +31,7 @@ namespace Huginn
             float radius = Cfg.ScanRadius.Value, poiRadius = Cfg.PoiScanRadius.Value;
             bool resources = Cfg.AutoPinResources.Value, pickables = Cfg.AutoPinPickables.Value;
 
-            var prefabs = new SortedSet<string>();
+            var prefabs = new SortedSet<string>(StringComparer.Ordinal);
             var picks = new Dictionary<string, SharedPin>();
             foreach (ZDO zdo in WorldScan.ActiveZdos(now))
             {
@@ -40,10 +40,10 @@ namespace Huginn
                 if (d > radius && d > poiRadius) continue;
                 GameObject prefab = scene.GetPrefab(zdo.GetPrefab());
                 if (prefab == null) continue;
+                prefabs.Add(prefab.name);
                 string[] e;
                 if (d <= radius)
                 {
-                    prefabs.Add(prefab.name);
                     if (resources && (e = Find(Cfg.OrePrefabs, prefab.name, 3)) != null)
                         Pin(Id("ore:", e[2], pos), "ore:" + e[1], pos);
                     if (pickables && (e = Find(Cfg.PickablePrefabs, prefab.name, 3)) != null)
@@ -55,7 +55,7 @@ namespace Huginn
             foreach (SharedPin pin in picks.Values)
                 if (!PinBoard.Matches(pin.Id, pin.Category, pin.RegrowTicks)) Net.Upsert(pin);
 
-            var locations = new SortedSet<string>();
+            var locations = new SortedSet<string>(StringComparer.Ordinal);
             if (ZoneSystem.instance != null)
                 foreach (ZoneSystem.LocationInstance loc in ZoneSystem.instance.m_locationInstances.Values)
                 {

@@ -324,7 +324,11 @@ public class Destructible : MonoBehaviour
     public void Destroy() { ZDOMan.instance.DestroyZDO(m_nview.GetZDO()); Object.Destroy(gameObject); }
 }
 
-/// <summary>A deposit of m_parts parts; each hit breaks one, and the last one removes the rock.</summary>
+/// <summary>
+/// A deposit of m_parts parts. A hit goes to the deposit's owner as RPC_Hit, which the network
+/// delivers after Damage returns, so the host calls it; each one breaks a part, and the last one
+/// removes the rock.
+/// </summary>
 public class MineRock : MonoBehaviour
 {
     public ZNetView m_nview;
@@ -332,7 +336,7 @@ public class MineRock : MonoBehaviour
     public int m_parts = 1;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) { RPC_Hit(0L, hit); }
+    public void Damage(HitData hit) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Hit(long sender, HitData hit)
@@ -344,7 +348,7 @@ public class MineRock : MonoBehaviour
     public bool AllDestroyed() => m_parts <= 0;
 }
 
-/// <summary>A deposit of m_areas areas; each hit breaks one.</summary>
+/// <summary>A deposit of m_areas areas; as with MineRock, the owner's DamageArea follows Damage, and each breaks one.</summary>
 public class MineRock5 : MonoBehaviour
 {
     public ZNetView m_nview;
@@ -352,7 +356,7 @@ public class MineRock5 : MonoBehaviour
     public int m_areas = 1;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) { DamageArea(hit); }
+    public void Damage(HitData hit) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DamageArea(HitData hit)
