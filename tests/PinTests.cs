@@ -25,6 +25,23 @@ public class PinTests : WorldTest
     }
 
     [Fact]
+    public void ClientPins_TravelThroughTheRpc_AndTheSnapshotReturnsToTheSender()
+    {
+        ZNet.instance.m_isServer = false;
+        ZRoutedRpc.instance.m_id = 5L;
+        ZRoutedRpc.instance.m_serverPeerID = 1L;
+        try
+        {
+            Upsert("a", "portal", 1f, 1f, "A");
+            PinBoard.RemoveDesired("a");
+            Net.RequestSnapshot();
+            Host.Frame();
+            Assert.Equal("A", MapPin(1f, 1f).m_name);
+        }
+        finally { ZNet.instance.m_isServer = true; }
+    }
+
+    [Fact]
     public void Reconcile_MovesRenamesRebuildsAndHidesDormantPins()
     {
         Upsert("p", "portal", 1f, 1f, "A");
