@@ -34,15 +34,15 @@ public static class Host
         Player.m_localPlayer.m_playerID = 1L;
     }
 
-    /// <summary>The player leaves first, so the frame that sees it still has the server to save.</summary>
+    /// <summary>The player and the scene go first, so the frame that sees them gone still has the server to save.</summary>
     public static void ExitWorld()
     {
         Object.Destroy(Player.m_localPlayer.gameObject);
         Player.m_localPlayer = null;
+        ZNetScene.instance = null;
         Frame();
         Minimap.instance = null;
         ZNet.instance = null;
-        ZNetScene.instance = null;
         ZDOMan.instance = null;
         ZoneSystem.instance = null;
     }

@@ -18,10 +18,10 @@ namespace Huginn
         public static bool HasMinimap { get { return Minimap.instance != null; } }
         public static bool InWorld { get { return Player.m_localPlayer != null; } }
         /// <summary>
-        /// On a dedicated server this needs ZNet and ZNetScene to exist. Elsewhere, a host
-        /// included, it needs a spawned local player.
+        /// On a server, a host included, this needs ZNet and ZNetScene to exist, so the host's death
+        /// doesn't end it. A client needs a spawned local player.
         /// </summary>
-        public static bool WorldActive { get { return IsDedicated ? ZNetReady && ZNetScene.instance != null : InWorld; } }
+        public static bool WorldActive { get { return IsServer ? ZNetReady && ZNetScene.instance != null : InWorld; } }
 
         /// <summary>
         /// Returns 0 when no player is spawned.

@@ -285,6 +285,8 @@ namespace Huginn
             catch (Exception e)
             {
                 HuginnPlugin.Log.LogWarning("Failed to load saved data: " + e.Message);
+                // Keep the saved files as they were: the next save rewrites them from what was read.
+                foreach (var f in new[] { PinsFile, MapFile }) if (File.Exists(f)) File.Copy(f, f + ".bak", true);
             }
         }
 

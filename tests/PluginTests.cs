@@ -44,6 +44,37 @@ public class PluginTests : WorldTest
     }
 
     [Fact]
+    public void HostPlayerDeath_KeepsTheServerRunningAndSaving_UntilRespawn()
+    {
+        UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+        Player.m_localPlayer = null;
+        Host.Frame();
+        Upsert("ore:Cu@1,1", "ore:CopperOre", 10f, 10f);
+        After(5f);
+        var saved = new ZPackage(File.ReadAllBytes(PinsFile()));
+        saved.ReadInt();
+        Assert.Equal(1, saved.ReadInt());
+
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        Host.Frame();
+        Assert.Single(Out.ToString().Split("Huginn active.").Skip(1));
+    }
+
+    [Fact]
+    public void UnreadablePinsFile_IsKeptAside_BeforeTheNextSaveRewritesIt()
+    {
+        Upsert("ore:Cu@1,1", "ore:CopperOre", 10f, 10f);
+        Stop();
+        byte[] whole = File.ReadAllBytes(PinsFile());
+        File.WriteAllBytes(PinsFile(), whole[..^4]);
+
+        Start();
+        Upsert("ore:Fe@2,2", "ore:IronScrap", 20f, 20f);
+        Stop();
+        Assert.Equal(whole[..^4], File.ReadAllBytes(PinsFile() + ".bak"));
+    }
+
+    [Fact]
     public void OldPinsFile_LoadsWithoutRegrowTicks_DropsBoatsAndNames_AndIsSavedWithTheMarker()
     {
         Stop();
