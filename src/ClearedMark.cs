@@ -3,7 +3,6 @@
  * PinBoard toggles a cleared mark within a zoom-scaled radius of it.
  */
 using HarmonyLib;
-using UnityEngine;
 
 namespace Huginn
 {

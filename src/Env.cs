@@ -2,7 +2,6 @@
  * Gives one place to query network role, local player and world state, all read live from the
  * game's singletons without caching.
  */
-using UnityEngine;
 
 namespace Huginn
 {

@@ -5,7 +5,6 @@ using System.IO;
 using BepInEx;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using UnityEngine;
 
 namespace Huginn
 {

@@ -7,15 +7,7 @@
  * calls Net.Remove only when the deposit turned out to be gone.
  */
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace Huginn

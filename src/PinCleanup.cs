@@ -9,9 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;

@@ -10,8 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;

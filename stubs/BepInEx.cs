@@ -60,12 +60,6 @@ namespace HarmonyLib
     }
 }
 
-namespace BepInEx.Bootstrap
-{
-    /// <summary>Holds the loader's bootstrap namespace, which the mod imports but calls nothing from.</summary>
-    public static class Placeholder { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource

@@ -23,12 +23,6 @@ namespace Jotunn
     }
 }
 
-namespace Jotunn.Configs
-{
-    /// <summary>Holds the library's configs namespace, which the mod imports but calls nothing from.</summary>
-    public static class Placeholder { }
-}
-
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
