@@ -91,8 +91,8 @@ namespace Huginn
             foreach (var z in active)
             {
                 if (z == null) continue;
-                string cat;
-                if (!prefabs.TryGetValue(z.GetPrefab(), out cat)) continue;
+                string prefab;
+                if (!prefabs.TryGetValue(z.GetPrefab(), out prefab)) continue;
                 // The id comes from the ZDO uid, so a boat keeps one pin id across sweeps. The
                 // Destroy patch builds the same string to remove it.
                 var id = "boat:" + z.m_uid;
@@ -122,7 +122,7 @@ namespace Huginn
                         // The slow time is checked only once per sweep. With the default 1 s stop
                         // time and 10 s sweeps, a boat first seen at t=0 and still slow at t=10
                         // has been slow for 10 s, so it is pinned at t=10.
-                        Net.Upsert(new SharedPin { Id = id, Category = BoatCategory(cat), Name = string.Empty, Pos = pos });
+                        Net.Upsert(new SharedPin { Id = id, Category = BoatCategory(prefab), Name = string.Empty, Pos = pos });
                         t.Pinned = true; t.PinnedPos = pos;
                     }
                     else if (t.Pinned && (pos - t.PinnedPos).sqrMagnitude > 16f)
@@ -130,7 +130,7 @@ namespace Huginn
                         // 16 is a squared distance, so a pinned boat is re-sent only after it
                         // drifts more than 4 m from where its pin was last placed. Smaller drift
                         // sends nothing.
-                        Net.Upsert(new SharedPin { Id = id, Category = BoatCategory(cat), Name = string.Empty, Pos = pos });
+                        Net.Upsert(new SharedPin { Id = id, Category = BoatCategory(prefab), Name = string.Empty, Pos = pos });
                         t.PinnedPos = pos;
                     }
                 }
@@ -168,13 +168,13 @@ namespace Huginn
             foreach (var z in WorldScan.AllZdos())
             {
                 if (z == null) continue;
-                string cat;
-                if (!prefabs.TryGetValue(z.GetPrefab(), out cat)) continue;
+                string prefab;
+                if (!prefabs.TryGetValue(z.GetPrefab(), out prefab)) continue;
                 var pos = z.GetPosition();
                 // Boats in the active area are left to the slow/moving detection.
                 if (WorldScan.IsActive(pos)) continue;
                 var id = "boat:" + z.m_uid;
-                Net.Upsert(new SharedPin { Id = id, Category = BoatCategory(cat), Name = string.Empty, Pos = pos });
+                Net.Upsert(new SharedPin { Id = id, Category = BoatCategory(prefab), Name = string.Empty, Pos = pos });
                 // A seeded track starts out pinned with PinnedPos set. If the boat later enters
                 // the active area, it goes through the same speed and 4 m drift checks as any
                 // other pinned boat.

@@ -192,14 +192,14 @@ namespace Huginn
 
             // Trailing commas are dropped first, so appending cannot leave an empty element in the
             // middle.
-            var sb = (list.Value ?? "").Trim().TrimEnd(',');
+            var merged = (list.Value ?? "").Trim().TrimEnd(',');
             foreach (var e in entries.Split(','))
             {
                 var n = e.Split('=')[0].Trim();
                 // A name already present is left as the user has it, even if its icon or label
                 // differs from the default.
                 if (n.Length == 0 || seen.Contains(n)) continue;
-                sb = sb.Length == 0 ? e : sb + "," + e;
+                merged = merged.Length == 0 ? e : merged + "," + e;
                 // Adding each appended name also keeps duplicates within entries from being added
                 // twice. Example: "a=X=1, b=Y=2," merged with "b=Z=3,c=W=4" gives "a=X=1,
                 // b=Y=2,c=W=4".
@@ -207,7 +207,7 @@ namespace Huginn
             }
             // The list is written even when nothing was appended, which still strips surrounding
             // whitespace and trailing commas.
-            list.Value = sb;
+            list.Value = merged;
         }
     }
 }

@@ -83,11 +83,11 @@ namespace Huginn
             // here.
             if (prefabs.Count == 0) return;
 
-            List<ZDO> sheets = WorldScan.ActiveZdos(now);
+            List<ZDO> active = WorldScan.ActiveZdos(now);
             if (!_seeded) { Seed(prefabs); _seeded = true; }
 
             _current.Clear();
-            foreach (ZDO zdo in sheets)
+            foreach (ZDO zdo in active)
             {
                 if (zdo == null || !prefabs.TryGetValue(zdo.GetPrefab(), out var prefab)) continue;
                 Sync(zdo, prefab);
