@@ -24,7 +24,7 @@ namespace Huginn
         /// Maps the stable hash of each scene prefab that has a Ship component to that prefab's
         /// name. BoatPrefabs fills it, and Reset clears it.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<int, string> _boatPrefabs;
+        private static Dictionary<int, string> _boatPrefabs;
         /// <summary>
         /// Time of the last sweep that ran. It is 0 after Reset, so the first sweep waits until
         /// Time.time reaches BoatSweepSec.
@@ -163,7 +163,7 @@ namespace Huginn
         /// <summary>Pin boats that are already parked when the world loads. Only boats outside the
         /// active area are pinned from their ZDO data; boats in the active area go through the normal
         /// slow/moving detection.</summary>
-        private static void Seed(System.Collections.Generic.Dictionary<int, string> prefabs, float now)
+        private static void Seed(Dictionary<int, string> prefabs, float now)
         {
             foreach (var z in WorldScan.AllZdos())
             {
@@ -182,12 +182,12 @@ namespace Huginn
             }
         }
 
-        private static System.Collections.Generic.Dictionary<int, string> BoatPrefabs(ZNetScene scene)
+        private static Dictionary<int, string> BoatPrefabs(ZNetScene scene)
         {
             // Only a non-empty cached table is reused. An empty result is rebuilt on every call
             // until some Ship prefab shows up.
             if (_boatPrefabs != null && _boatPrefabs.Count > 0) return _boatPrefabs;
-            _boatPrefabs = new System.Collections.Generic.Dictionary<int, string>();
+            _boatPrefabs = new Dictionary<int, string>();
             foreach (var go in scene.m_prefabs)
             {
                 if (go == null || go.GetComponent<Ship>() == null) continue;
@@ -202,9 +202,9 @@ namespace Huginn
         /// <summary>
         /// Holds one Track per boat id. An entry lives until its ZDO is gone or Reset runs.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Track> _tracks
-            = new System.Collections.Generic.Dictionary<string, Track>();
-        private static readonly System.Collections.Generic.HashSet<string> _seen = new System.Collections.Generic.HashSet<string>();
+        private static readonly Dictionary<string, Track> _tracks
+            = new Dictionary<string, Track>();
+        private static readonly HashSet<string> _seen = new HashSet<string>();
 
         /// <summary>
         /// Pos and Time hold the last sample, StableSince marks the start of the current slow

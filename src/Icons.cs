@@ -180,7 +180,7 @@ namespace Huginn
                     return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f));
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 HuginnPlugin.Log.LogWarning("Failed to load embedded sprite '" + name + "': " + e.Message);
                 return null;

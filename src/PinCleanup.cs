@@ -121,7 +121,7 @@ namespace Huginn
                 if (hit == null) { Console.instance?.Print("Huginn: not looking at anything (aim at it and try again)."); return; }
                 ZNetView nz = hit.GetComponentInParent<ZNetView>();
                 string prefab = nz != null ? Prefabs.Name(nz) : Prefabs.Strip(hit.name);
-                string detail = "";
+                string detail;
                 GameObject go = nz != null ? nz.gameObject : hit.gameObject;
                 MineRock mr = go.GetComponentInChildren<MineRock>() ?? go.GetComponentInParent<MineRock>();
                 MineRock5 m5 = go.GetComponentInChildren<MineRock5>() ?? go.GetComponentInParent<MineRock5>();

@@ -33,7 +33,7 @@ namespace Huginn
 
         public static IEnumerable<ZDO> AllZdos()
         {
-            return ZDOMan.instance != null ? ZDOMan.instance.m_objectsByID.Values : (IEnumerable<ZDO>)Array.Empty<ZDO>();
+            return ZDOMan.instance != null ? ZDOMan.instance.m_objectsByID.Values : Array.Empty<ZDO>();
         }
 
         public static bool IsActive(Vector3 pos)
